@@ -31,16 +31,14 @@ namespace ZallaLor {
                 // needs.
                 GetPrinter(hPrinter, 5, IntPtr.Zero, 0, out cdwNeeded);
                 var pAddr = Marshal.AllocHGlobal(cdwNeeded);
-                var di2 = new int[cdwNeeded / 4];
 
                 GetPrinter(hPrinter, 5, pAddr, cdwNeeded, out cdwNeeded);
                 // The printer handle can be closed here because the data already sits in pAddr.
                 ClosePrinter(hPrinter);
-                Marshal.Copy(pAddr, di2, 0, cdwNeeded / 4);
 
-                // Level 5 data starts with the printer name pointer and then the port pointer; the
-                // second 32-bit slot is read as that pointer.
-                var ans = Marshal.PtrToStringAnsi(new IntPtr(di2[1]));
+                // Level 5 data starts with the printer name pointer and then the port pointer, each
+                // pointer-sized.
+                var ans = Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(pAddr, IntPtr.Size));
                 Marshal.FreeHGlobal(pAddr);
 
                 return ans;
