@@ -13,8 +13,11 @@ namespace ZallaLor {
         [DllImport("kernel32.dll")]
         static extern UIntPtr GlobalSize(IntPtr hMem);
 
+        [DllImport("kernel32.dll")]
+        static extern IntPtr GlobalFree(IntPtr hMem);
+
         [DllImport("Winspool.Drv", EntryPoint = "OpenPrinterA", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPStr)] string szPrinter, out IntPtr hPrinter, long pd);
+        static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPStr)] string szPrinter, out IntPtr hPrinter, IntPtr pd);
 
         [DllImport("Winspool.Drv", EntryPoint = "GetPrinterA", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
         static extern bool GetPrinter(IntPtr hPrinter, int dwLevel, IntPtr pData, int dwBufSize, out int dwReturned);
@@ -24,7 +27,7 @@ namespace ZallaLor {
 
         static string GetPortForPrinter(string szPrinterName) {
             IntPtr hPrinter;
-            if (OpenPrinter(szPrinterName, out hPrinter, 0)) {
+            if (OpenPrinter(szPrinterName, out hPrinter, IntPtr.Zero)) {
 
                 int cdwNeeded = 0;
                 // The first call passes no buffer and only reports the byte size that level 5
@@ -94,14 +97,15 @@ namespace ZallaLor {
                         }
 
                         Marshal.Copy(tmpArr3, 0, ptr2, newSize);
-                        tmpArr1[3] += Convert.ToInt16(port.Length);
 
                         Marshal.Copy(tmpArr1, 0, ptr2, 4);
 
                         ps.SetHdevnames(ptr2);
+                        Marshal.FreeHGlobal(ptr2);
                     }
 
                     GlobalUnlock(handle1);
+                    GlobalFree(handle1);
                 }
             }
         }

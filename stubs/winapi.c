@@ -22,6 +22,11 @@ int GlobalUnlock(void *mem) { return 0; }
 
 size_t GlobalSize(void *mem) { return ((size_t *)mem)[-1]; }
 
+void *GlobalFree(void *mem) {
+    free((size_t *)mem - 1);
+    return NULL;
+}
+
 /* The handle is the printer's "name=port" pair. */
 int OpenPrinterA(const char *name, char **printer, void *defaults) {
     size_t length = name ? strlen(name) : 0;
