@@ -23,7 +23,7 @@ namespace ZallaLor {
         static extern bool GetPrinter(IntPtr hPrinter, int dwLevel, IntPtr pData, int dwBufSize, out int dwReturned);
 
         [DllImport("winspool.drv")]
-        static extern bool ClosePrinter(IntPtr hMem);
+        static extern bool ClosePrinter(IntPtr hPrinter);
 
         static string GetPortForPrinter(string szPrinterName) {
             IntPtr hPrinter;
@@ -56,56 +56,56 @@ namespace ZallaLor {
                 var port = PrintAdjust.GetPortForPrinter(ps.PrinterName);
                 if (port != null) {
 
-                    var handle1 = ps.GetHdevnames();
-                    var size = GlobalSize(handle1);
-                    var ptr1 = GlobalLock(handle1);
-                    var intSize = Convert.ToInt32(size.ToUInt32());
+                    var hDevNames = ps.GetHdevnames();
+                    var size = GlobalSize(hDevNames);
+                    var pDevNames = GlobalLock(hDevNames);
+                    var oldSize = Convert.ToInt32(size.ToUInt32());
 
                     // These are the four DEVNAMES words: driver, device and output offsets, then
                     // the default flag.
-                    var tmpArr1 = new short[4];
-                    Marshal.Copy(ptr1, tmpArr1, 0, 4);
+                    var words = new short[4];
+                    Marshal.Copy(pDevNames, words, 0, 4);
 
-                    var tmpArr2 = new byte[intSize];
+                    var oldBlock = new byte[oldSize];
 
-                    Marshal.Copy(ptr1, tmpArr2, 0, intSize);
+                    Marshal.Copy(pDevNames, oldBlock, 0, oldSize);
 
                     // if the output string is empty, insert the printer's port there
-                    if (tmpArr2[tmpArr1[2]] == 0) {
+                    if (oldBlock[words[2]] == 0) {
 
                         // The port goes at the output offset, in front of the empty string's
                         // terminator, which then ends it.
-                        var newSize = intSize + port.Length;
+                        var newSize = oldSize + port.Length;
 
-                        var ptr2 = Marshal.AllocHGlobal(newSize);
-                        var tmpArr3 = new byte[newSize];
-                        var cnt1 = 0;
+                        var pNewDevNames = Marshal.AllocHGlobal(newSize);
+                        var newBlock = new byte[newSize];
+                        var pos = 0;
 
-                        for (; cnt1 < tmpArr1[2]; cnt1++) {
-                            tmpArr3[cnt1] = tmpArr2[cnt1];
+                        for (; pos < words[2]; pos++) {
+                            newBlock[pos] = oldBlock[pos];
                         }
-                        int offs1 = cnt1;
-                        for (int cnt2 = 0; cnt2 < port.Length; ) {
+                        int oldPos = pos;
+                        for (int i = 0; i < port.Length; ) {
                             // Convert.ToByte throws if a port character is above 255.
-                            tmpArr3[cnt1++] = Convert.ToByte(port[cnt2++]);
+                            newBlock[pos++] = Convert.ToByte(port[i++]);
                         }
 
                         // The rest of the old block moves up by the port length. For example, with
                         // the output offset at 20 and the port "LPT1:", old byte 20 lands at 25.
-                        for (; cnt1 < newSize; cnt1++) {
-                            tmpArr3[cnt1] = tmpArr2[offs1++];
+                        for (; pos < newSize; pos++) {
+                            newBlock[pos] = oldBlock[oldPos++];
                         }
 
-                        Marshal.Copy(tmpArr3, 0, ptr2, newSize);
+                        Marshal.Copy(newBlock, 0, pNewDevNames, newSize);
 
-                        Marshal.Copy(tmpArr1, 0, ptr2, 4);
+                        Marshal.Copy(words, 0, pNewDevNames, 4);
 
-                        ps.SetHdevnames(ptr2);
-                        Marshal.FreeHGlobal(ptr2);
+                        ps.SetHdevnames(pNewDevNames);
+                        Marshal.FreeHGlobal(pNewDevNames);
                     }
 
-                    GlobalUnlock(handle1);
-                    GlobalFree(handle1);
+                    GlobalUnlock(hDevNames);
+                    GlobalFree(hDevNames);
                 }
             }
         }
