@@ -16,10 +16,10 @@ namespace ZallaLor {
         [DllImport("kernel32.dll")]
         static extern IntPtr GlobalFree(IntPtr hMem);
 
-        [DllImport("Winspool.Drv", EntryPoint = "OpenPrinterA", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("Winspool.Drv", EntryPoint = "OpenPrinterA", SetLastError = true, CharSet = CharSet.Ansi, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
         static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPStr)] string szPrinter, out IntPtr hPrinter, IntPtr pd);
 
-        [DllImport("Winspool.Drv", EntryPoint = "GetPrinterA", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Ansi, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("Winspool.Drv", EntryPoint = "GetPrinterA", SetLastError = true, CharSet = CharSet.Ansi, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
         static extern bool GetPrinter(IntPtr hPrinter, int dwLevel, IntPtr pData, int dwBufSize, out int dwReturned);
 
         [DllImport("winspool.drv")]
@@ -51,9 +51,9 @@ namespace ZallaLor {
         public static void FixPrinterSettings(PrinterSettings ps) {
             // DEVNAMES offsets count characters, so the byte arithmetic below holds only when a
             // character is one byte.
-            if (System.Runtime.InteropServices.Marshal.SystemDefaultCharSize == 1) {
+            if (Marshal.SystemDefaultCharSize == 1) {
 
-                var port = PrintAdjust.GetPortForPrinter(ps.PrinterName);
+                var port = GetPortForPrinter(ps.PrinterName);
                 if (port != null) {
 
                     var hDevNames = ps.GetHdevnames();
@@ -64,7 +64,7 @@ namespace ZallaLor {
                     // These are the four DEVNAMES words: driver, device and output offsets, then
                     // the default flag.
                     var words = new short[4];
-                    Marshal.Copy(pDevNames, words, 0, 4);
+                    Marshal.Copy(pDevNames, words, 0, words.Length);
 
                     var oldBlock = new byte[oldSize];
 
@@ -98,7 +98,7 @@ namespace ZallaLor {
 
                         Marshal.Copy(newBlock, 0, pNewDevNames, newSize);
 
-                        Marshal.Copy(words, 0, pNewDevNames, 4);
+                        Marshal.Copy(words, 0, pNewDevNames, words.Length);
 
                         ps.SetHdevnames(pNewDevNames);
                         Marshal.FreeHGlobal(pNewDevNames);
